@@ -1,0 +1,24 @@
+// A stand-in for the Unity engine's UnityEngine.Events, which no registry serves: only what the scripts use.
+using System.Collections.Generic;
+
+namespace UnityEngine.Events
+{
+    public delegate void UnityAction();
+
+    public class UnityEvent
+    {
+        private readonly List<UnityAction> _listeners = new List<UnityAction>();
+
+        public void AddListener(UnityAction call) => _listeners.Add(call);
+
+        public void RemoveListener(UnityAction call) => _listeners.Remove(call);
+
+        public void Invoke()
+        {
+            foreach (UnityAction call in _listeners.ToArray())
+            {
+                call();
+            }
+        }
+    }
+}
