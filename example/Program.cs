@@ -10,15 +10,16 @@ using UnityEngine.UI;
 
 var scene = new ExampleScene();
 scene.Play();
-string seen = scene.Describe();
-Console.WriteLine($"t={Time.time:0.00}s  {seen}");
+string seen = null;
+Show(true);
 
 Console.WriteLine("> press the chat button");
 EngineHost.Press(scene.ChatButton);
-for (int frame = 0; frame < 40 && !scene.Messages.All(m => m.activeInHierarchy); frame++)
+Show(false);
+while (!scene.Messages.All(m => m.activeInHierarchy) && Time.time < 30f)
 {
-    if (frame > 0) EngineHost.Step(0.25f);
-    if (scene.Describe() != seen) Console.WriteLine($"t={Time.time:0.00}s  {seen = scene.Describe()}");
+    EngineHost.Step(0.25f);
+    Show(false);
 }
 
 foreach ((string action, Button button) in new[] { ("the chat button", scene.ChatButton), ("close", scene.CloseButton), ("reset", scene.ResetButton) })
@@ -26,7 +27,14 @@ foreach ((string action, Button button) in new[] { ("the chat button", scene.Cha
     Console.WriteLine($"> press {action}");
     EngineHost.Press(button);
     EngineHost.Step(0.25f);
-    Console.WriteLine($"t={Time.time:0.00}s  {scene.Describe()}");
+    Show(true);
+}
+
+// One line of what a user sees: always, or only when it changed
+void Show(bool always)
+{
+    string now = scene.Describe();
+    if (always || now != seen) Console.WriteLine($"t={Time.time:0.00}s  {seen = now}");
 }
 
 /// <summary>The scene that the scripts are made for, built as a scene file would hold it, not yet active.</summary>
