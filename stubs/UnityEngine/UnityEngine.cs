@@ -123,6 +123,14 @@ namespace UnityEngine
             EngineHost.Coroutines.Remove(routine);
         }
 
+        public void StopAllCoroutines()
+        {
+            foreach (Coroutine coroutine in EngineHost.Coroutines.FindAll(c => c.owner == this))
+            {
+                StopCoroutine(coroutine);
+            }
+        }
+
         internal void Activate()
         {
             if (!_awoken)
@@ -142,10 +150,7 @@ namespace UnityEngine
         {
             if (!_enabled) return;
             _enabled = false;
-            foreach (Coroutine coroutine in EngineHost.Coroutines.FindAll(c => c.owner == this))
-            {
-                StopCoroutine(coroutine);
-            }
+            StopAllCoroutines();
             Send("OnDisable");
         }
 

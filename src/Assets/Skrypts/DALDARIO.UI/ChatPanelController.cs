@@ -246,6 +246,9 @@ namespace DALDARIO.UI
                 return;
             }
 
+            // Ein noch ausstehendes Auto-Hide abbrechen
+            StopAllCoroutines();
+
             // Deaktiviere den ChatSequenceController
             if (chatSequenceObject != null)
             {
@@ -310,6 +313,9 @@ namespace DALDARIO.UI
             {
                 Debug.LogWarning($"ChatPanelController.ResetChat: _chatSequenceController is null!");
             }
+
+            // Cancel a pending auto-hide
+            StopAllCoroutines();
 
             // Deactivate the chat sequence object
             if (chatSequenceObject != null)
