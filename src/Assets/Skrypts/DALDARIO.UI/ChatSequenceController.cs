@@ -60,6 +60,7 @@ namespace DALDARIO.UI
         private float _lastMessageShownTime = 0f;
         private bool _hasAnyMessageBeenShown = false;
         private bool _restartFirstPendingWithFullDelay = false;
+        private bool _sequenceFinished = false;
 
         public bool IsRunning => _run != null;
 
@@ -145,7 +146,10 @@ namespace DALDARIO.UI
             {
                 StopCoroutine(_run);
             }
-            _run = StartCoroutine(RunSequence());
+            _sequenceFinished = false;
+            Coroutine run = StartCoroutine(RunSequence());
+            // A sequence that finished without waiting has nothing left running
+            _run = _sequenceFinished ? null : run;
         }
 
         public void StopSequence()
@@ -178,6 +182,7 @@ namespace DALDARIO.UI
         {
             if (messages == null || messages.Count == 0)
             {
+                _sequenceFinished = true;
                 yield break;
             }
 
@@ -299,6 +304,7 @@ namespace DALDARIO.UI
         private void CompleteSequence()
         {
             _run = null;
+            _sequenceFinished = true;
             
             Debug.Log($"ChatSequenceController.RunSequence: Sequence completed. controlPanelChildViews={controlPanelChildViews}");
             
